@@ -11,6 +11,15 @@ namespace ResponsiveInput.Tests
     {
         private const string General = ResponsiveInputPlugin.Section;
 
+        public PluginTests()
+        {
+            // Each test starts from the player's settings with the overlay hidden, even after one
+            // that failed halfway.
+            Monitor.AllOff = false;
+            Game.Setting<bool>("Monitor", "ShowOverlay").Value = false;
+            Game.Run(1);
+        }
+
         [Fact]
         public void LoadingWritesEverySettingAndPatchesTheGame()
         {

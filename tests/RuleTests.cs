@@ -44,13 +44,14 @@ namespace ResponsiveInput.Tests
         public void FrameHistoryWorstIsTheAverageOfTheSlowestHundredth()
         {
             FrameHistory history = new FrameHistory();
+            float[] slow = { 0.75f, 0.5f, 0.25f, 0.125f };
             for (int frame = 0; frame < 300; frame++)
             {
-                // Frames 0, 1 and 2 take 0.5 s and 3 takes 0.25 s: only the slowest 3 of 300 count.
-                history.Record(frame < 3 ? 0.5f : frame == 3 ? 0.25f : Frame);
+                history.Record(frame < slow.Length ? slow[frame] : Frame);
             }
 
             history.Summarize(100f);
+            // The slowest 3 of 300: (0.75 + 0.5 + 0.25) / 3 s.
             Assert.Equal(500f, history.WorstMilliseconds);
         }
 
