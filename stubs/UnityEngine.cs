@@ -16,7 +16,7 @@ namespace UnityEngine
         Space, Return, Escape, Tab, Mouse0, Mouse1, Mouse2,
     }
 
-    public enum RuntimePlatform { WindowsPlayer, LinuxPlayer, OSXPlayer }
+    public enum RuntimePlatform { WindowsPlayer, LinuxPlayer }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
@@ -44,18 +44,6 @@ namespace UnityEngine
         {
             this.name = name;
             All.Add(this);
-        }
-
-        public bool activeSelf { get; private set; } = true;
-
-        public bool activeInHierarchy
-        {
-            get { return activeSelf && (parent == null || parent.activeInHierarchy); }
-        }
-
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
         }
 
         public void SetParent(GameObject newParent)
@@ -131,7 +119,8 @@ namespace UnityEngine
 
         public bool isActiveAndEnabled
         {
-            get { return enabled && gameObject.activeInHierarchy; }
+            // Objects are never deactivated here, so only the component's own switch counts.
+            get { return enabled; }
         }
     }
 
@@ -158,8 +147,7 @@ namespace UnityEngine
         private static void RunEach(string message)
         {
             // Taken first, since a script may add components while it runs.
-            List<MonoBehaviour> scripts = GameObject.All.Where(found => found.activeInHierarchy)
-                .SelectMany(found => found.components).OfType<MonoBehaviour>()
+            List<MonoBehaviour> scripts = GameObject.All.SelectMany(found => found.components).OfType<MonoBehaviour>()
                 .Where(script => script.enabled).ToList();
             foreach (MonoBehaviour script in scripts)
             {
@@ -211,8 +199,7 @@ namespace UnityEngine
         {
             get
             {
-                return OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
-                    : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+                return OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
             }
         }
     }
