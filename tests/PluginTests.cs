@@ -147,7 +147,7 @@ namespace ResponsiveInput.Tests
         {
             Game.Setting<float>(General, "InputBuffer").Value = 0.1f;
             Game.Press(KeyCode.Mouse0);
-            // The game queues it for half a second; one frame has passed since.
+            // Cut to the setting on the press; one frame has counted it down since.
             Assert.Equal(0.1f - Game.FrameSeconds, Player.m_localPlayer.m_queuedAttackTimer, 5);
 
             Game.Press(KeyCode.F11);
