@@ -106,8 +106,14 @@ namespace ResponsiveInput
 
         internal static void GameChanged()
         {
-            // Keeps any reason already recorded.
-            if (unavailable == null)
+            // Keeps any reason already recorded. Once a reason is recorded Sync no longer runs, so
+            // Anti-Lag 2 already applied is switched off in the driver and released here.
+            if (unavailable == null && applied)
+            {
+                Send(ModeDisabled, NoFrameCap);
+                TurnOff("the game has changed");
+            }
+            else if (unavailable == null)
             {
                 unavailable = "the game has changed";
             }

@@ -113,8 +113,14 @@ namespace ResponsiveInput
 
         internal static void GameChanged()
         {
-            // Keeps any reason already recorded.
-            if (unavailable == null)
+            // Keeps any reason already recorded. Once a reason is recorded Sync no longer runs, so
+            // Reflex already applied is switched off in the driver here.
+            if (unavailable == null && applied)
+            {
+                Send(false, NoInterval);
+                TurnOff("the game has changed");
+            }
+            else if (unavailable == null)
             {
                 unavailable = "the game has changed";
             }
