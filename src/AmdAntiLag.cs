@@ -222,11 +222,10 @@ namespace ResponsiveInput
             }
 
             lastFrame = UnityEngine.Time.frameCount;
-            // This local is a timestamp. It hides the field of the same name within this method.
-            long started = Stopwatch.GetTimestamp();
+            long before = Stopwatch.GetTimestamp();
             update(antiLag, IntPtr.Zero);
             // Time spent inside the call, in Stopwatch ticks, is the wait the driver added.
-            Wait.Add(Stopwatch.GetTimestamp() - started);
+            Wait.Add(Stopwatch.GetTimestamp() - before);
         }
 
         private static bool Start()
