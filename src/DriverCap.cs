@@ -40,7 +40,7 @@ namespace ResponsiveInput
             {
                 // Integer division truncates: 144 fps gives 6944 µs. Zero or below means no cap,
                 // which also keeps the division away from zero.
-                return fps.Value <= 0 ? 0 : MicrosecondsPerSecond / fps.Value;
+                return fps.Value <= NoCap ? NoCap : MicrosecondsPerSecond / fps.Value;
             }
         }
     }

@@ -60,8 +60,8 @@ namespace ResponsiveInput
         private float nextRefresh;
         private GUIStyle style;
         private string shownText = "";
-        private float hotbarLeft = 10f;
-        private float hotbarBottom = 10f;
+        private float hotbarLeft = ScreenMargin;
+        private float hotbarBottom = ScreenMargin;
         private readonly Vector3[] corners = new Vector3[CornerCount];
 
         internal static void BindSettings(ConfigFile config)
