@@ -89,7 +89,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            enabled = config.Bind("General", "AmdAntiLag2", false,
+            enabled = config.Bind(ResponsiveInputPlugin.Section, "AmdAntiLag2", false,
                 "Turns on AMD Radeon Anti-Lag 2, AMD's version of NVIDIA Reflex: it keeps the game from "
                 + "running ahead of your graphics card so what you press shows up as soon as possible. "
                 + "Needs a Radeon RX 5000 series or newer, AMD Software 24.6.1 or newer, and DirectX 11, "

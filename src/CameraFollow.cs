@@ -24,7 +24,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            smoothing = config.Bind("General", "CameraSmoothing", DefaultPercent,
+            smoothing = config.Bind(ResponsiveInputPlugin.Section, "CameraSmoothing", DefaultPercent,
                 new ConfigDescription(
                     "How much the camera eases after your character instead of following them exactly, "
                     + "compared to the game's own amount. 100 is the game's own feel, lower follows your "

@@ -18,7 +18,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            fps = config.Bind("General", "DriverFpsCap", NoCap,
+            fps = config.Bind(ResponsiveInputPlugin.Section, "DriverFpsCap", NoCap,
                 new ConfigDescription(
                     "Caps your FPS inside the NVIDIA or AMD driver while Reflex or Anti-Lag 2 is on. A "
                     + "driver cap adds less delay than the game's own FPS limit, so if you use one, set "

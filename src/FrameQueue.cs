@@ -25,7 +25,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            framesAhead = config.Bind("General", "FramesAhead", DefaultFrames,
+            framesAhead = config.Bind(ResponsiveInputPlugin.Section, "FramesAhead", DefaultFrames,
                 new ConfigDescription(
                     "How many frames the game may get ready ahead of your graphics card. Fewer frames "
                     + "ahead means less delay between what you press and what you see, 1 is the least. "

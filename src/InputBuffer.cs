@@ -27,7 +27,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            seconds = config.Bind("General", "InputBuffer", DefaultSeconds,
+            seconds = config.Bind(ResponsiveInputPlugin.Section, "InputBuffer", DefaultSeconds,
                 new ConfigDescription(
                     "The longest an attack pressed too early, during the one before, stays queued, in "
                     + "seconds. The game's own is 0.5; less keeps your character from acting on old "

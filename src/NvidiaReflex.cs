@@ -96,7 +96,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            enabled = config.Bind("General", "NvidiaReflex", false,
+            enabled = config.Bind(ResponsiveInputPlugin.Section, "NvidiaReflex", false,
                 "Turns on NVIDIA Reflex: it keeps the game from running ahead of your graphics card so "
                 + "what you press shows up as soon as possible. Needs an NVIDIA graphics card (GeForce GTX "
                 + "900 series or newer) and DirectX 11, the game's default. On anything else it turns "

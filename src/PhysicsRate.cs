@@ -21,7 +21,7 @@ namespace ResponsiveInput
 
         internal static void BindSettings(ConfigFile config)
         {
-            rate = config.Bind("General", "PhysicsRate", GameOwnRate,
+            rate = config.Bind(ResponsiveInputPlugin.Section, "PhysicsRate", GameOwnRate,
                 new ConfigDescription(
                     "How many times a second the game's physics, and so your character's movement, "
                     + "steps. Higher reacts sooner and moves more smoothly but costs CPU time. 0 keeps "
